@@ -3,15 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Net.NetworkInformation;
-using Com.Hp.Snmp;
-using Com.Hp.Snmp.Util;
 using System.Net;
 using Microsoft.Win32;
 using System.Net.Sockets;
-using Monitor.HPPrinterServices;   // For the remote device enumeration
 using Com.HP.App.HPTools.HPDebug;  // For DebugOutput
 using System.Runtime.InteropServices;   // For the call to SDI_discoverMAC
-using Com.Hp.Imaging.Services;
 
 namespace CyvoNex
 {

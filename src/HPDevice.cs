@@ -852,7 +852,7 @@ namespace CyvoNex
                 int stringLength = Request.RequestUri.Length - lastSlash;
 
                 String filename = Request.RequestUri.Substring(lastSlash, stringLength);
-                String newFilePath = EmulationFolderLocation + "\\" + filename;
+                String newFilePath = Path.Combine(EmulationFolderLocation, filename);
                 DebugOutput.WriteLine("HPDevice: GetRequest -- Request File is:{0}", (int)DebugOutput.DebugType.LOW_DETAIL_INFO, newFilePath);
 
                 FileInfo oFileInfo = new FileInfo(newFilePath);
@@ -986,7 +986,7 @@ namespace CyvoNex
                     int stringLength = Request.RequestUri.Length - lastSlash;
 
                     String filename = Request.RequestUri.Substring(lastSlash, stringLength);
-                    String newFilePath = EmulationFolderLocation + "\\" + filename;
+                    String newFilePath = Path.Combine(EmulationFolderLocation, filename);
                     DebugOutput.WriteLine("HPDevice: MultipleGetRequest -- Request File is:{0}", (int)DebugOutput.DebugType.LOW_DETAIL_INFO, newFilePath);
 
                     FileInfo oFileInfo = new FileInfo(newFilePath);
@@ -1233,7 +1233,7 @@ namespace CyvoNex
             return devResponse;
         }
 
-        private String GenerateHttpGetRequest(DeviceRequest request)
+        internal String GenerateHttpGetRequest(DeviceRequest request)
         {
             HttpRequest HttpReq = new HttpRequest(request.RequestUri);
             HttpReq.Method = HttpRequest.MethodFilter.GET;
@@ -1242,7 +1242,7 @@ namespace CyvoNex
             return HttpReq.Request;
         }
 
-        private String GenerateHttpPostRequest(DeviceRequest request)
+        internal String GenerateHttpPostRequest(DeviceRequest request)
         {
             HttpRequest HttpReq = new HttpRequest(request.RequestUri);
             HttpReq.Method = HttpRequest.MethodFilter.POST;
@@ -1252,7 +1252,7 @@ namespace CyvoNex
             return HttpReq.Request;
         }
 
-        private String GenerateHttpPutRequest(DeviceRequest request)
+        internal String GenerateHttpPutRequest(DeviceRequest request)
         {
             HttpRequest HttpReq = new HttpRequest(request.RequestUri);
             HttpReq.Method = HttpRequest.MethodFilter.PUT;
@@ -1262,7 +1262,7 @@ namespace CyvoNex
             return HttpReq.Request;
         }
 
-        private String GenerateHttpDeleteRequest(DeviceRequest request)
+        internal String GenerateHttpDeleteRequest(DeviceRequest request)
         {
             HttpRequest HttpReq = new HttpRequest(request.RequestUri);
             HttpReq.Method = HttpRequest.MethodFilter.DEL;

@@ -1,0 +1,10 @@
+namespace CyvoNex
+{
+    public enum ConnectionType
+    {
+        NETWORK,
+        WSD,
+        FILE,
+        USB
+    };
+}
