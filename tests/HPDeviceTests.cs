@@ -171,14 +171,21 @@ namespace CyvoNex.Tests
                 int firstTlsByte = -1;
                 Thread devices = new Thread(() =>
                 {
-                    using (TcpClient client = redirecting.AcceptTcpClient())
+                    try
                     {
-                        byte[] moved = Encoding.ASCII.GetBytes("HTTP/1.1 301 Moved Permanently\r\nLocation: https://127.0.0.1/model\r\nContent-Length: 0\r\n\r\n");
-                        client.GetStream().Write(moved, 0, moved.Length);
+                        using (TcpClient client = redirecting.AcceptTcpClient())
+                        {
+                            byte[] moved = Encoding.ASCII.GetBytes("HTTP/1.1 301 Moved Permanently\r\nLocation: https://127.0.0.1/model\r\nContent-Length: 0\r\n\r\n");
+                            client.GetStream().Write(moved, 0, moved.Length);
+                        }
+                        using (TcpClient client = tls.AcceptTcpClient())
+                        {
+                            firstTlsByte = client.GetStream().ReadByte();
+                        }
                     }
-                    using (TcpClient client = tls.AcceptTcpClient())
+                    catch (SocketException)
                     {
-                        firstTlsByte = client.GetStream().ReadByte();
+                        // stopped: the device never came
                     }
                 });
                 devices.Start();
