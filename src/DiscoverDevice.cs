@@ -368,7 +368,7 @@ namespace CyvoNex
                         _theDevice.UpdateDeviceIPAddressValues(
                             _theDevice.DeviceAddressList, true);
 
-                        AppUtilities.SetPersistedValue(_portName, AdapterProperty.IpAddress, myAddress);
+                        AppUtilities.SetPersistedValue(_portName, AdapterProperty.IpAddress, _theDevice.Address);
 
                         return true;
                     }
@@ -381,7 +381,7 @@ namespace CyvoNex
             {
                 DebugOutput.WriteLine("   using FILE, returing true for port {0}", 1, _portName);
                 DebugOutput.WriteLine("DiscoverDevice.Discover({0}) Exiting", 1, _portName);
-                return false;
+                return true;
             }
             else if (_connectionType == ConnectionType.USB)
             {

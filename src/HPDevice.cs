@@ -948,7 +948,7 @@ namespace CyvoNex
                     }
 
                     //construct a new request containing the new URI
-                    HttpRequest newHttpRequest = new HttpRequest(request.RequestUri);
+                    HttpRequest newHttpRequest = new HttpRequest(newLocation);
                     newRequest = new DeviceRequest(newHttpRequest.Url, request.Body, null);
                     redirectFound = true;
 
@@ -1474,6 +1474,10 @@ namespace CyvoNex
                 // Get the connection stream..
 
                 connectionStream = GetTreeDataBegin(timeOut);
+                if (connectionStream == null)
+                {
+                    throw new IOException("HPDevice: GetConnectionStream() - no connection to open for port " + PortName);
+                }
                 returnValue = true;
                 DebugOutput.WriteLine("HPDevice: GetConnectionStream -- Gets ConnectionStream successfully - Stream :{0}", (int)DebugOutput.DebugType.LOW_DETAIL_INFO, connectionStream.GetType());
             }

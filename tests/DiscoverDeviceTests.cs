@@ -67,6 +67,7 @@ namespace CyvoNex.Tests
 
             Assert.True(Discovery(device, Mac).Discover());
             Assert.Equal("127.0.0.1", device.Address);
+            Assert.Equal("127.0.0.1", AppUtilities.GetPersistedValue("IP_byname", AdapterProperty.IpAddress));
         }
 
         [Fact]
@@ -80,9 +81,9 @@ namespace CyvoNex.Tests
         }
 
         [Fact]
-        public void FileAnswersFalseAndUsbAnswersItsPing()
+        public void FileAnswersTrueAndUsbAnswersItsPing()
         {
-            Assert.False(Discovery(Device("FILE:", null, "127.0.0.1"), Mac).Discover());
+            Assert.True(Discovery(Device("FILE:", null, "127.0.0.1"), Mac).Discover());
 
             TestDevice usb = Device("USB001", null);
             Assert.False(Discovery(usb, Mac).Discover());

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CyvoNex;
+using Com.HP.App.HPToolkit.HPStreams;
 using HPServiceCommunicator;
 using Xunit;
 
@@ -102,6 +103,12 @@ namespace CyvoNex.Tests
             Assert.Equal(904, (int)response.ResponseCode);
             Assert.False(device.IsDeviceConnected);
             Assert.False(device.InternalPrinterStruct.Connected);
+
+            // a port with nothing to open fails the same way
+            DeviceResponse fileResponse = null;
+            HPStream stream;
+            Assert.False(Device("FILE:", null, "127.0.0.1").GetConnectionStream(ref fileResponse, out stream, 1000));
+            Assert.Equal(904, (int)fileResponse.ResponseCode);
         }
 
         [Fact]
@@ -157,8 +164,23 @@ namespace CyvoNex.Tests
             Assert.False(File.Exists(Path.Combine(Folder, "job")));
         }
 
+        private static String Answer(TcpListener listener, String answer)
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                StreamReader request = new StreamReader(client.GetStream(), Encoding.ASCII);
+                String requestLine = request.ReadLine();
+                while (!String.IsNullOrEmpty(request.ReadLine()))
+                {
+                }
+                byte[] bytes = Encoding.ASCII.GetBytes(answer);
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                return requestLine;
+            }
+        }
+
         [Fact]
-        public void RedirectToHttpsMakesTheNextConnectionTlsOnPort443()
+        public void RedirectIsFollowedToItsLocationAndToHttpsOnPort443()
         {
             TcpListener redirecting = new TcpListener(IPAddress.Loopback, 0);
             TcpListener tls = new TcpListener(IPAddress.Loopback, 443);
@@ -168,16 +190,15 @@ namespace CyvoNex.Tests
             {
                 TestDevice device = Device("IP_redirect", null, "127.0.0.1");
                 device.Port = ((IPEndPoint)redirecting.LocalEndpoint).Port.ToString();
+                String redirectedRequest = null;
                 int firstTlsByte = -1;
                 Thread devices = new Thread(() =>
                 {
                     try
                     {
-                        using (TcpClient client = redirecting.AcceptTcpClient())
-                        {
-                            byte[] moved = Encoding.ASCII.GetBytes("HTTP/1.1 301 Moved Permanently\r\nLocation: https://127.0.0.1/model\r\nContent-Length: 0\r\n\r\n");
-                            client.GetStream().Write(moved, 0, moved.Length);
-                        }
+                        Answer(redirecting, "HTTP/1.1 301 Moved Permanently\r\nLocation: http://127.0.0.1/mac\r\nContent-Length: 0\r\n\r\n");
+                        redirectedRequest = Answer(redirecting, "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok");
+                        Answer(redirecting, "HTTP/1.1 301 Moved Permanently\r\nLocation: https://127.0.0.1/model\r\nContent-Length: 0\r\n\r\n");
                         using (TcpClient client = tls.AcceptTcpClient())
                         {
                             firstTlsByte = client.GetStream().ReadByte();
@@ -190,9 +211,12 @@ namespace CyvoNex.Tests
                 });
                 devices.Start();
 
+                DeviceResponse moved = device.GetRequest(new DeviceRequest("/model", null, null));
                 DeviceResponse response = device.GetRequest(new DeviceRequest("/model", null, null));
 
                 Assert.True(devices.Join(10000));
+                Assert.Equal("GET /mac HTTP/1.1", redirectedRequest);
+                Assert.Equal("ok", Text(moved));
                 Assert.Equal("443", device.Port);
                 Assert.Equal(0x16, firstTlsByte); // a TLS handshake record
                 Assert.Equal(904, (int)response.ResponseCode); // this stand-in speaks no TLS
