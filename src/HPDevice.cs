@@ -115,8 +115,7 @@ namespace CyvoNex
             if (EnumData != null)
             {
                 DebugOutput.WriteLine("HPDevice: Constructor - Enum Data isn't null continue.", (int)DebugOutput.DebugType.LOW_DETAIL_INFO);
-                Guid temp = Guid.NewGuid();
-                _guid = temp.ToString();
+                _guid = Guid.NewGuid().ToString();
 
                 _transportStruct = ProcessRawEnumData(EnumData);
                 _connection      = DetectConnectionType();
@@ -1025,7 +1024,6 @@ namespace CyvoNex
 
                 foreach (Object objReq in Requests)
                 {
-                    DeviceRequest Req = (DeviceRequest)objReq;
                     String strGuid = GetDeviceGuid();
                     if (!String.IsNullOrEmpty(strGuid))
                         AddDeviceGuid(strGuid);
@@ -1274,11 +1272,7 @@ namespace CyvoNex
 
         protected DeviceResponse Generate904Response()
         {
-            DeviceResponse devResponse = null;
-
-            devResponse = new DeviceResponse(null, "904");
-
-            return devResponse;
+            return new DeviceResponse(null, "904");
         }
 
         /// <summary>
