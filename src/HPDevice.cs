@@ -218,10 +218,10 @@ namespace CyvoNex
                             {
                                 if (item.IsIPv6LinkLocal)
                                 {
-                                    int count = currentIpAddress.IndexOf('%');
-                                    if (count != -1)
+                                    int zoneIndex = currentIpAddress.IndexOf('%');
+                                    if (zoneIndex != -1)
                                     {
-                                        currentIpAddress = currentIpAddress.Remove(count);
+                                        currentIpAddress = currentIpAddress.Remove(zoneIndex);
                                     }
                                 }
                                 // Check for the transition of the device's IPv4 to IPv6 if any....
@@ -631,19 +631,19 @@ namespace CyvoNex
         protected ConnectionType DetectConnectionType()
         {
             ConnectionType conType;
-            String temp = _transportStruct.szPortName.ToLower(CultureInfo.InvariantCulture);
+            String portName = _transportStruct.szPortName.ToLower(CultureInfo.InvariantCulture);
 
-            if (-1 != temp.IndexOf("usb"))
+            if (-1 != portName.IndexOf("usb"))
             {
                 conType = ConnectionType.USB;
                 _transportStruct.IsNetworked = false;
             }
-            else if (-1 != temp.IndexOf("wsd"))
+            else if (-1 != portName.IndexOf("wsd"))
             {
                 conType = ConnectionType.WSD;
                 _transportStruct.IsNetworked = true;
             }
-            else if (-1 != temp.IndexOf("file"))
+            else if (-1 != portName.IndexOf("file"))
             {
                 conType = ConnectionType.FILE;
                 _transportStruct.IsNetworked = false;
@@ -1424,15 +1424,15 @@ namespace CyvoNex
 
        
         /// <returns>false if the given mutex could not be added, succesful otherwise</returns>
-        private bool AddDeviceGuid(String IP)
+        private bool AddDeviceGuid(String deviceGuid)
         {
             bool returnValue = false;
             AddGuidMutex.WaitOne();
-            if (!MutexPerDeviceList.ContainsKey(IP))
+            if (!MutexPerDeviceList.ContainsKey(deviceGuid))
             {
                 try
                 {
-                    MutexPerDeviceList.Add(IP, new Mutex());
+                    MutexPerDeviceList.Add(deviceGuid, new Mutex());
                     returnValue = true;
                 }
                 catch (Exception)
