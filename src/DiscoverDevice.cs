@@ -115,8 +115,7 @@ namespace CyvoNex
 
                 if (_connectionType == ConnectionType.WSD)
                 {
-                    string ipAddr = string.Empty;
-                    ipAddr = GetWsdIpAddr(_theDevice.PrinterName);
+                    string ipAddr = GetWsdIpAddr(_theDevice.PrinterName);
 
                     if ((ipAddr != null) && !(ipAddr.Equals(string.Empty)))
                     {
@@ -153,17 +152,17 @@ namespace CyvoNex
 
                                 foreach (IPAddress ipAddress in ipHostEntry.AddressList)
                                 {
-                                    string address2 = ipAddress.ToString();
+                                    string address = ipAddress.ToString();
                                     
                                     if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                                     {
                                         // store the IPV4 IP address in the device object
-                                        _theDevice.SetAddress = address2;
+                                        _theDevice.SetAddress = address;
 
-                                        _theDevice.SetIPv4Addresses = new string[] {address2};
+                                        _theDevice.SetIPv4Addresses = new string[] {address};
 
                                         DebugOutput.WriteLine("DiscoverDevice.Discover({0}) discovered IPV4 Address: {1}", 1,
-                                            _portName, address2);
+                                            _portName, address);
 
                                         addr4Discovered = true;
                                     }
@@ -172,13 +171,13 @@ namespace CyvoNex
                                         if (!addr4Discovered)
                                         {
                                             // store the IPV6 IP address in the device object
-                                            _theDevice.SetAddress = address2;
+                                            _theDevice.SetAddress = address;
                                         }
 
-                                        ipv6Addresses.Add(address2);
+                                        ipv6Addresses.Add(address);
 
                                         DebugOutput.WriteLine("DiscoverDevice.Discover({0}) discovered IPV6 Address: {1}", 1,
-                                            _portName, address2);
+                                            _portName, address);
                                     }
                                 }
 
@@ -255,11 +254,11 @@ namespace CyvoNex
                             DebugOutput.WriteLine("_addressList is null for port {0}", 1, _portName);
                         }
 
-                        string[] ipv6AddressList1 = _theDevice.IPv6Addresses;
+                        string[] ipv6AddressList = _theDevice.IPv6Addresses;
 
-                        if (ipv6AddressList1 != null)
+                        if (ipv6AddressList != null)
                         {
-                            foreach (string ipv6Address in ipv6AddressList1)
+                            foreach (string ipv6Address in ipv6AddressList)
                             {
                                 DebugOutput.WriteLine("      trying persisted IP addr: {0}, for port {1}", 1, ipv6Address, _portName);
 
@@ -570,10 +569,10 @@ namespace CyvoNex
                     if (sdierr == SDIERR.SDI_SUCCESS)
                     {
                         // get number devices discovered
-                        int nnum;
-                        SDI_getNumDiscoveredDevices(out nnum);
+                        int numDevices;
+                        SDI_getNumDiscoveredDevices(out numDevices);
                         
-                        if (nnum == 1)
+                        if (numDevices == 1)
                         {
                             const int DEVICE_INDEX = 0;
                             uint num;
